@@ -21,12 +21,14 @@ namespace PelriLin
         public List<Client> Joined { get => my_Joined; set => my_Joined = value; }
 
         /// <summary>
-        /// A new channel starts with no joined clients and with topic, modes and key unset.
+        /// A new channel starts with no joined clients, no topic, no modes and no key.
         /// </summary>
         public Channel(String Name, Account Owner)
         {
             this.Name = Name;
             this.Owner = Owner;
+            this.Modes = "";
+            this.Key = "";
             this.Joined = new List<Client>(0);
         }
     }

@@ -24,6 +24,11 @@ namespace PelriLin
         private bool HasQuit = false;
 
         /// <summary>
+        /// The clients already told of this client's disconnect, so that none is told twice.
+        /// </summary>
+        private List<Client> NotifiedClients = new List<Client>(0);
+
+        /// <summary>
         /// Client identifier, must be alphanumeric + underscore
         /// </summary>
         public string Name = "";
@@ -219,8 +224,9 @@ namespace PelriLin
                                     TcpClient.Close();
                                     break;
                                 }
+                                this.Account = Global.Accounts.FirstOrDefault(A => A.Nickname.ToLower() == nickname.ToLower());
 								//Resolve conflict in advance
-								if (Global.Clients.Any(c => c.Account == this.Account && c.Accepted)) {
+								if (Global.Clients.Any(c => c.Name.ToLower() == nickname.ToLower() && c.Accepted)) {
 									this.Name = nickname;
 									Write.Write(ClientEventId.CONFLICT);
 									Write.Write("Another user is logged in with this nickname.");
@@ -230,7 +236,6 @@ namespace PelriLin
 
                                 //We have relevance, set the client nickname and move onto registration-based ident.
                                 this.Name = nickname;
-                                this.Account = Global.Accounts.FirstOrDefault(A => A.Nickname.ToLower() == nickname.ToLower());
                                 if (this.Account != null) { //Account requires KEY
                                     this.Name = Account.Nickname;
                                     Write.Write(ServerEventId.IDENT);
@@ -344,6 +349,7 @@ namespace PelriLin
                                                 LeaveUser.Write.Write(Leave_Chan.Name);
                                                 LeaveUser.Write.Write(Leave_Message);
                                             }
+                                            Leave_Chan.Joined.Remove(this);
                                         }
                                     } else {
                                         Write.Write(ClientEventId.PROTOERR);
@@ -371,6 +377,7 @@ namespace PelriLin
 														friend.Sender.CurrentClient.Write.Write(ClientEventId.DISCO);
 														friend.Sender.CurrentClient.Write.Write(this.Account.Nickname);
 														friend.Sender.CurrentClient.Write.Write(QuitMessage);
+														NotifiedClients.Add(friend.Sender.CurrentClient);
 														Global.LogData(String.Format("Notified {0} that {1} quit.", friend.Sender.Nickname, this.Account.Nickname));
 													}
 												}
@@ -380,6 +387,7 @@ namespace PelriLin
 														friend.Receiver.CurrentClient.Write.Write(ClientEventId.DISCO);
 														friend.Receiver.CurrentClient.Write.Write(this.Account.Nickname);
 														friend.Receiver.CurrentClient.Write.Write(QuitMessage);
+														NotifiedClients.Add(friend.Receiver.CurrentClient);
 														Global.LogData(String.Format("Notified {0} that {1} quit.", friend.Receiver.Nickname, this.Account.Nickname));
 													}
 												}
@@ -482,6 +490,7 @@ namespace PelriLin
                                             Other.QuitMessage = "GHOST: Resolving Conflict";
                                             Other.TcpClient.Close();
                                             this.Accepted = true;
+                                            this.Account.CurrentClient = this;
                                             Write.Write(ServerEventId.IDENT);
                                             Write.Write(true);
                                             Write.Write(true); //Registered
@@ -513,39 +522,40 @@ namespace PelriLin
                                 Account Added = Global.Accounts.FirstOrDefault(a => a.Nickname.ToLower() == Username.ToLower());
                                 if (Added != null) {
                                     bool AlreadySent = this.Account.Friends.FirstOrDefault(f => f.Receiver == Added) != null;
-                                    if (AlreadySent)
+                                    if (AlreadySent) {
                                         Write.Write(ClientEventId.PROTOERR);
-                                    Global.LogData(String.Format("{0} duplicated a friend request to {1}.", this.Account.Nickname, Added.Nickname));
-                                    Write.Write(String.Format("You have already sent {0} a friend request.", Username));
-                                } else {
-                                    Friend Incoming = this.Account.Friends.FirstOrDefault(f => f.Sender == Added);
-                                    if (Incoming != null) {
-                                        Incoming.Accepted = true;
-                                        Global.LogData(String.Format("{0} accepted {1}'s friend request.", this.Account.Nickname, Added.Nickname));
-                                        Write.Write(ClientEventId.WATCH);
-                                        Write.Write(Username);
-                                        Write.Write(false); //status
-                                        Write.Write(true); //Accepted
-                                        if (Added.CurrentClient != null && Added.CurrentClient.Connected) {
-                                            Write.Write(true); //Online
-                                            Added.CurrentClient.Write.Write(ClientEventId.WATCH);
-                                            Added.CurrentClient.Write.Write(Name);
-                                            Added.CurrentClient.Write.Write(true); //status
-                                            Added.CurrentClient.Write.Write(true); //Accepted
-                                            Added.CurrentClient.Write.Write(true); //Online
+                                        Global.LogData(String.Format("{0} duplicated a friend request to {1}.", this.Account.Nickname, Added.Nickname));
+                                        Write.Write(String.Format("You have already sent {0} a friend request.", Username));
+                                    } else {
+                                        Friend Incoming = this.Account.Friends.FirstOrDefault(f => f.Sender == Added);
+                                        if (Incoming != null) {
+                                            Incoming.Accepted = true;
+                                            Global.LogData(String.Format("{0} accepted {1}'s friend request.", this.Account.Nickname, Added.Nickname));
+                                            Write.Write(ClientEventId.WATCH);
+                                            Write.Write(Username);
+                                            Write.Write(false); //status
+                                            Write.Write(true); //Accepted
+                                            if (Added.CurrentClient != null && Added.CurrentClient.Connected) {
+                                                Write.Write(true); //Online
+                                                Added.CurrentClient.Write.Write(ClientEventId.WATCH);
+                                                Added.CurrentClient.Write.Write(Name);
+                                                Added.CurrentClient.Write.Write(true); //status
+                                                Added.CurrentClient.Write.Write(true); //Accepted
+                                                Added.CurrentClient.Write.Write(true); //Online
+                                            } else {
+                                                Write.Write(false); //Online
+                                            }
                                         } else {
+                                            Global.LogData(String.Format("{0} sent a friend request to {1}.", this.Account.Nickname, Added.Nickname));
+                                            Friend NewFriend = new Friend(this.Account, Added, false);
+                                            this.Account.AddFriend(NewFriend);
+                                            Added.AddFriend(NewFriend);
+                                            Write.Write(ClientEventId.WATCH);
+                                            Write.Write(Username);
+                                            Write.Write(true); //status
+                                            Write.Write(false); //Accepted
                                             Write.Write(false); //Online
                                         }
-                                    } else {
-                                        Global.LogData(String.Format("{0} sent a friend request to {1}.", this.Account.Nickname, Added.Nickname));
-                                        Friend NewFriend = new Friend(this.Account, Added, false);
-                                        this.Account.AddFriend(NewFriend);
-                                        Added.AddFriend(NewFriend);
-                                        Write.Write(ClientEventId.WATCH);
-                                        Write.Write(Username);
-                                        Write.Write(true); //status
-                                        Write.Write(false); //Accepted
-                                        Write.Write(false); //Online
                                     }
                                 }
                                 break;
@@ -574,7 +584,6 @@ namespace PelriLin
 			if (this.Accepted && !HasQuit) {
 				if (this.Account != null) {
 					//Construct a list of all people in channels client has joined
-					List<Client> NotifiedClients = new List<Client>(Account.Friends.Count);
 					if (this.Account != null) {
 						foreach (Friend request in this.Account.Friends.Where(request => request.Accepted == true)) {
 							if (request.Receiver == Account) {
@@ -608,19 +617,19 @@ namespace PelriLin
 							}
 						}
 					}
-					lock (Global.Channels) {
-						foreach (Channel Chan in Global.Channels) {
-							if (Chan.Joined.Contains(this)) {
-								Chan.Joined.Remove(this);
-								foreach (Client User in Chan.Joined) {
-									if (!NotifiedClients.Contains(User)) {
-										User.Write.Write(ClientEventId.DISCO);
-										User.Write.Write(Name);
-										User.Write.Write(QuitMessage);
-										NotifiedClients.Add(User);
-										Global.LogData(String.Format("Notified {0} that {1} is disconnecting.", User.Name, Name));
-									}
-								}
+				}
+			}
+			lock (Global.Channels) {
+				foreach (Channel Chan in Global.Channels) {
+					if (Chan.Joined.Contains(this)) {
+						Chan.Joined.Remove(this);
+						foreach (Client User in Chan.Joined) {
+							if (!NotifiedClients.Contains(User)) {
+								User.Write.Write(ClientEventId.DISCO);
+								User.Write.Write(Name);
+								User.Write.Write(QuitMessage);
+								NotifiedClients.Add(User);
+								Global.LogData(String.Format("Notified {0} that {1} is disconnecting.", User.Name, Name));
 							}
 						}
 					}
@@ -630,7 +639,7 @@ namespace PelriLin
 			
 			this.Connected = false;
             if (this.Account != null) {
-                if (Accepted) {
+                if (Accepted && this.Account.CurrentClient == this) {
                     this.Account.CurrentClient = null;
                 }
             }

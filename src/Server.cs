@@ -78,11 +78,9 @@ namespace PelriLin
         {
             Global.LogData("Stop requested.  Ceasing operation.");
 
-            // The listener thread is aborted before StopRequested is set, so its own loop exit,
-            // which stops the listeners, is not reached.
-            watchme.Abort();
-
+            // The listener thread ends through its own loop exit, which stops the listeners.
             StopRequested = true;
+            watchme.Join();
             foreach (Client c in Global.Clients)
             {
                 if (c.TcpClient.Connected)
@@ -176,10 +174,8 @@ namespace PelriLin
                             Looping = false;
                             Global.Clients.Remove(CurrentClient);
                         }
-                        // The checks do not stop after a removal, so a client already removed as
-                        // disconnected can still be aborted here and removed again; Remove on an
-                        // absent item just returns false.
-                        if (((DateTime.Now - CurrentClient.DateConnected > NonIdentTimeout) && !CurrentClient.AttemptedIdent))
+                        // A client removed as disconnected is checked no further.
+                        else if (((DateTime.Now - CurrentClient.DateConnected > NonIdentTimeout) && !CurrentClient.AttemptedIdent))
                         {
                             Looping = false;
                             CurrentClient.Abort();
@@ -189,22 +185,23 @@ namespace PelriLin
                         // Keep-alive cycle: each minute an accepted client that answered the last
                         // probe gets a new 0x0A byte and its flag is cleared; one that did not
                         // answer is dropped.
-                        if (DateTime.Now - CurrentClient.HiLoSentAt > HiLoPeriod && CurrentClient.Accepted)
+                        else if (DateTime.Now - CurrentClient.HiLoSentAt > HiLoPeriod && CurrentClient.Accepted)
                         {
                             if (!CurrentClient.HiLo_Received)
                             {
                                 Global.LogData(String.Format("Disconnecting {0}: HiLo failure.", CurrentClient.Name));
                                 CurrentClient.QuitMessage = "HiLo Timeout.";
-                                CurrentClient.Abort();
+                                // Closing ends the client's own loop, which tells its friends and channels.
+                                CurrentClient.TcpClient.Close();
                                 Global.Clients.Remove(CurrentClient);
                                 Looping = false;
                             }
                             else
                             {
-                                // The probe is sent before the timestamp and flag are reset, so a
-                                // write that throws leaves the state unchanged and ends the
-                                // monitor loop.
-                                CurrentClient.Write.Write((byte)0x0A);
+                                // A probe that fails to write is ignored; the client's own loop
+                                // drops it.
+                                try { CurrentClient.Write.Write((byte)0x0A); }
+                                catch { }
                                 CurrentClient.HiLoSentAt = DateTime.Now;
                                 CurrentClient.HiLo_Received = false;
                             }
@@ -246,17 +243,18 @@ namespace PelriLin
                             // Capacity is grown by one ahead of the accept and shrunk back if the
                             // accept or client construction throws, so the list stays sized to its
                             // count.
-                            Global.Clients.Capacity += 1;
-                            try
+                            lock (Global.Clients)
                             {
-                                Client = CurrentListener.AcceptTcpClient();
-                                // Global.Clients is changed here under the listener lock, not the
-                                // client lock that the monitor and Send take.
-                                Global.Clients.Add(new PelriLin.Client(Client));
-                            }
-                            catch
-                            {
-                                Global.Clients.Capacity -= 1;
+                                Global.Clients.Capacity += 1;
+                                try
+                                {
+                                    Client = CurrentListener.AcceptTcpClient();
+                                    Global.Clients.Add(new PelriLin.Client(Client));
+                                }
+                                catch
+                                {
+                                    Global.Clients.Capacity -= 1;
+                                }
                             }
 
                             
