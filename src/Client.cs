@@ -226,7 +226,11 @@ namespace PelriLin
                                 }
                                 this.Account = Global.Accounts.FirstOrDefault(A => A.Nickname.ToLower() == nickname.ToLower());
 								//Resolve conflict in advance
-								if (Global.Clients.Any(c => c.Name.ToLower() == nickname.ToLower() && c.Accepted)) {
+								bool NameOnline;
+								lock (Global.Clients) {
+									NameOnline = Global.Clients.Any(c => c.Name.ToLower() == nickname.ToLower() && c.Accepted);
+								}
+								if (NameOnline) {
 									this.Name = nickname;
 									Write.Write(ClientEventId.CONFLICT);
 									Write.Write("Another user is logged in with this nickname.");
@@ -253,7 +257,11 @@ namespace PelriLin
                                 break;
                             case ServerEventId.KEY: //KEY
                                 string Password = Read.ReadString();
-                                if (Global.Clients.Any(user => user.Account == this.Account && user.Accepted)) {
+                                bool AccountOnline;
+                                lock (Global.Clients) {
+                                    AccountOnline = Global.Clients.Any(user => user.Account == this.Account && user.Accepted);
+                                }
+                                if (AccountOnline) {
                                     Global.LogData(String.Format("CONFLICT: {0} is already logged in on another session.", Name));
                                     Write.Write(ClientEventId.CONFLICT);
                                     Write.Write("Another user is logged in with this nickname.");
@@ -484,7 +492,10 @@ namespace PelriLin
                             case ServerEventId.CONFLICT: //Resolve a nickname conflict
                                 string Conflict_Pass = Read.ReadString();
                                 if (Name != "") {
-                                    Client Other = Global.Clients.FirstOrDefault(user => user != this && user.Name.ToLower() == Name.ToLower() && user.Accepted);
+                                    Client Other;
+                                    lock (Global.Clients) {
+                                        Other = Global.Clients.FirstOrDefault(user => user != this && user.Name.ToLower() == Name.ToLower() && user.Accepted);
+                                    }
                                     if (Other != null) {
                                         if (this.Account.PassTest(Conflict_Pass)) {
                                             Other.QuitMessage = "GHOST: Resolving Conflict";
