@@ -16,7 +16,7 @@ namespace PelriLin.Tests
 
         public InProcessServer()
         {
-            SetPrivate("HiLoPeriod", TimeSpan.FromSeconds(2));
+            SetPrivate("HiLoPeriod", TimeSpan.FromSeconds(3));
             SetPrivate("NonIdentTimeout", TimeSpan.FromSeconds(2));
             server.Run();
         }
