@@ -141,11 +141,13 @@ namespace PelriLin
 										Write.Write(true); //Online
 										isOnline = true;
 										Global.LogData(String.Format("WATCH: Notifying {0}", friend.Sender.Nickname));
-										friend.Sender.CurrentClient.Write.Write(ClientEventId.WATCH);
-										friend.Sender.CurrentClient.Write.Write(Name);
-										friend.Sender.CurrentClient.Write.Write(true); //status, sent-to
-										friend.Sender.CurrentClient.Write.Write(true); //Accepted
-										friend.Sender.CurrentClient.Write.Write(true); //Online?
+										lock (friend.Sender.CurrentClient.Write) {
+											friend.Sender.CurrentClient.Write.Write(ClientEventId.WATCH);
+											friend.Sender.CurrentClient.Write.Write(Name);
+											friend.Sender.CurrentClient.Write.Write(true); //status, sent-to
+											friend.Sender.CurrentClient.Write.Write(true); //Accepted
+											friend.Sender.CurrentClient.Write.Write(true); //Online?
+										}
 									} else {
 										Write.Write(false); //Online
 									}
@@ -168,11 +170,13 @@ namespace PelriLin
 										Write.Write(true); //Online
 										isOnline = true;
 										Global.LogData(String.Format("WATCH: Notifying {0}", friend.Receiver.Nickname));
-										friend.Receiver.CurrentClient.Write.Write(ClientEventId.WATCH);
-										friend.Receiver.CurrentClient.Write.Write(Name);
-										friend.Receiver.CurrentClient.Write.Write(false); //status, sent-by
-										friend.Receiver.CurrentClient.Write.Write(true); //Accepted
-										friend.Receiver.CurrentClient.Write.Write(true); //Online?
+										lock (friend.Receiver.CurrentClient.Write) {
+											friend.Receiver.CurrentClient.Write.Write(ClientEventId.WATCH);
+											friend.Receiver.CurrentClient.Write.Write(Name);
+											friend.Receiver.CurrentClient.Write.Write(false); //status, sent-by
+											friend.Receiver.CurrentClient.Write.Write(true); //Accepted
+											friend.Receiver.CurrentClient.Write.Write(true); //Online?
+										}
 									} else {
 										Write.Write(false); //Online
 									}
@@ -309,14 +313,17 @@ namespace PelriLin
                                             lock (Join_Chan.Joined) {
                                                 foreach (Client Joining in Join_Chan.Joined) {
                                                     Client JoinedUser = Joining;
-                                                    JoinedUser.Write.Write(ServerEventId.JOIN);
-                                                    JoinedUser.Write.Write(Name);
-                                                    JoinedUser.Write.Write(Chan_join);
+                                                    lock (JoinedUser.Write) {
+                                                        JoinedUser.Write.Write(ServerEventId.JOIN);
+                                                        JoinedUser.Write.Write(Name);
+                                                        JoinedUser.Write.Write(Chan_join);
+                                                    }
                                                     onChan.Append(JoinedUser.Name);
                                                     onChan.Append(",");
                                                     Global.LogData(String.Format("{0} joined {1}.", Name, Join_Chan.Name));
                                                 }
-                                                Join_Chan.Joined.Add(this);
+                                                if (!Join_Chan.Joined.Contains(this))
+                                                    Join_Chan.Joined.Add(this);
                                             }
                                         } else {
                                             //Incorrect Key
@@ -352,10 +359,12 @@ namespace PelriLin
                                     if (Leave_Chan.Joined.Contains(this)) {
                                         lock (Leave_Chan.Joined) {
                                             foreach (Client LeaveUser in Leave_Chan.Joined) {
-                                                LeaveUser.Write.Write(ClientEventId.LEAVE);
-                                                LeaveUser.Write.Write(Name);
-                                                LeaveUser.Write.Write(Leave_Chan.Name);
-                                                LeaveUser.Write.Write(Leave_Message);
+                                                lock (LeaveUser.Write) {
+                                                    LeaveUser.Write.Write(ClientEventId.LEAVE);
+                                                    LeaveUser.Write.Write(Name);
+                                                    LeaveUser.Write.Write(Leave_Chan.Name);
+                                                    LeaveUser.Write.Write(Leave_Message);
+                                                }
                                             }
                                             Leave_Chan.Joined.Remove(this);
                                         }
@@ -378,13 +387,15 @@ namespace PelriLin
                                 this.QuitMessage = Message_Quit;
                                 if (this.Account != null) {
                                     if (WasAccepted) {
-										foreach (Friend friend in this.Account.Friends) {
+										foreach (Friend friend in this.Account.Friends.Where(friend => friend.Accepted)) {
 											if (friend.Sender != this.Account) {
 												if (friend.Sender.CurrentClient != null) {
 													if (friend.Sender.CurrentClient.Connected) {
-														friend.Sender.CurrentClient.Write.Write(ClientEventId.DISCO);
-														friend.Sender.CurrentClient.Write.Write(this.Account.Nickname);
-														friend.Sender.CurrentClient.Write.Write(QuitMessage);
+														lock (friend.Sender.CurrentClient.Write) {
+															friend.Sender.CurrentClient.Write.Write(ClientEventId.DISCO);
+															friend.Sender.CurrentClient.Write.Write(this.Account.Nickname);
+															friend.Sender.CurrentClient.Write.Write(QuitMessage);
+														}
 														NotifiedClients.Add(friend.Sender.CurrentClient);
 														Global.LogData(String.Format("Notified {0} that {1} quit.", friend.Sender.Nickname, this.Account.Nickname));
 													}
@@ -392,9 +403,11 @@ namespace PelriLin
 											} else {
 												if (friend.Receiver.CurrentClient != null) {
 													if (friend.Receiver.CurrentClient.Connected) {
-														friend.Receiver.CurrentClient.Write.Write(ClientEventId.DISCO);
-														friend.Receiver.CurrentClient.Write.Write(this.Account.Nickname);
-														friend.Receiver.CurrentClient.Write.Write(QuitMessage);
+														lock (friend.Receiver.CurrentClient.Write) {
+															friend.Receiver.CurrentClient.Write.Write(ClientEventId.DISCO);
+															friend.Receiver.CurrentClient.Write.Write(this.Account.Nickname);
+															friend.Receiver.CurrentClient.Write.Write(QuitMessage);
+														}
 														NotifiedClients.Add(friend.Receiver.CurrentClient);
 														Global.LogData(String.Format("Notified {0} that {1} quit.", friend.Receiver.Nickname, this.Account.Nickname));
 													}
@@ -408,17 +421,19 @@ namespace PelriLin
                                 string Chan_msg = Read.ReadString();
                                 string Message = Read.ReadString();
                                 if (Accepted) {
-                                    if (Chan_msg.Substring(0, 1) == "@") {
+                                    if (Chan_msg.StartsWith("@")) {
                                         Client U;
                                         lock (Global.Clients) {
                                             U = Global.Clients.FirstOrDefault(c => c.Accepted && c.Name.ToLower() == Chan_msg.Substring(1).ToLower());
                                         }
                                         if (U != null) {
                                             //Person should see this message
-                                            U.Write.Write(ClientEventId.MESSAGE);
-                                            U.Write.Write(Name);
-                                            U.Write.Write(Chan_msg);
-                                            U.Write.Write(Message);
+                                            lock (U.Write) {
+                                                U.Write.Write(ClientEventId.MESSAGE);
+                                                U.Write.Write(Name);
+                                                U.Write.Write(Chan_msg);
+                                                U.Write.Write(Message);
+                                            }
                                             Global.LogData(String.Format("[{0}] => {1}: {2}",Name,Chan_msg,Message));
                                         } else {
                                             Write.Write(ClientEventId.PROTOERR);
@@ -435,10 +450,12 @@ namespace PelriLin
                                             }
                                             lock (Chan.Joined) {
                                                 foreach (Client TxUser in Chan.Joined) {
-                                                    TxUser.Write.Write(ClientEventId.MESSAGE);
-                                                    TxUser.Write.Write(Name);
-                                                    TxUser.Write.Write(Chan.Name);
-                                                    TxUser.Write.Write(Message);
+                                                    lock (TxUser.Write) {
+                                                        TxUser.Write.Write(ClientEventId.MESSAGE);
+                                                        TxUser.Write.Write(Name);
+                                                        TxUser.Write.Write(Chan.Name);
+                                                        TxUser.Write.Write(Message);
+                                                    }
                                                 }
                                             }
                                             Global.LogData(String.Format("[{0}] [{1}]: {2}", Name, Chan.Name, Message));
@@ -497,7 +514,7 @@ namespace PelriLin
                                         Other = Global.Clients.FirstOrDefault(user => user != this && user.Name.ToLower() == Name.ToLower() && user.Accepted);
                                     }
                                     if (Other != null) {
-                                        if (this.Account.PassTest(Conflict_Pass)) {
+                                        if (this.Account != null && this.Account.PassTest(Conflict_Pass)) {
                                             Other.QuitMessage = "GHOST: Resolving Conflict";
                                             Other.TcpClient.Close();
                                             this.Accepted = true;
@@ -531,7 +548,7 @@ namespace PelriLin
                             case ServerEventId.WATCH: //Friend request
                                 string Username = Read.ReadString();
                                 Account Added = Global.Accounts.FirstOrDefault(a => a.Nickname.ToLower() == Username.ToLower());
-                                if (Added != null) {
+                                if (Added != null && this.Accepted && this.Account != null) {
                                     bool AlreadySent = this.Account.Friends.FirstOrDefault(f => f.Receiver == Added) != null;
                                     if (AlreadySent) {
                                         Write.Write(ClientEventId.PROTOERR);
@@ -548,11 +565,13 @@ namespace PelriLin
                                             Write.Write(true); //Accepted
                                             if (Added.CurrentClient != null && Added.CurrentClient.Connected) {
                                                 Write.Write(true); //Online
-                                                Added.CurrentClient.Write.Write(ClientEventId.WATCH);
-                                                Added.CurrentClient.Write.Write(Name);
-                                                Added.CurrentClient.Write.Write(true); //status
-                                                Added.CurrentClient.Write.Write(true); //Accepted
-                                                Added.CurrentClient.Write.Write(true); //Online
+                                                lock (Added.CurrentClient.Write) {
+                                                    Added.CurrentClient.Write.Write(ClientEventId.WATCH);
+                                                    Added.CurrentClient.Write.Write(Name);
+                                                    Added.CurrentClient.Write.Write(true); //status
+                                                    Added.CurrentClient.Write.Write(true); //Accepted
+                                                    Added.CurrentClient.Write.Write(true); //Online
+                                                }
                                             } else {
                                                 Write.Write(false); //Online
                                             }
@@ -601,9 +620,11 @@ namespace PelriLin
 								if (request.Sender.CurrentClient != null) {
 									if (request.Sender.CurrentClient.Connected) {
 										try {
-											request.Sender.CurrentClient.Write.Write(ClientEventId.DISCO);
-											request.Sender.CurrentClient.Write.Write(Name);
-											request.Sender.CurrentClient.Write.Write(QuitMessage);
+											lock (request.Sender.CurrentClient.Write) {
+												request.Sender.CurrentClient.Write.Write(ClientEventId.DISCO);
+												request.Sender.CurrentClient.Write.Write(Name);
+												request.Sender.CurrentClient.Write.Write(QuitMessage);
+											}
 											NotifiedClients.Add(request.Sender.CurrentClient);
 											Global.LogData(String.Format("Notified {0} that {1} is disconnecting.", request.Sender.Nickname, Name));
 										} catch {
@@ -615,9 +636,11 @@ namespace PelriLin
 								if (request.Receiver.CurrentClient != null) {
 									if (request.Receiver.CurrentClient.Connected) {
 										try {
-											request.Receiver.CurrentClient.Write.Write(ClientEventId.DISCO);
-											request.Receiver.CurrentClient.Write.Write(Name);
-											request.Receiver.CurrentClient.Write.Write(QuitMessage);
+											lock (request.Receiver.CurrentClient.Write) {
+												request.Receiver.CurrentClient.Write.Write(ClientEventId.DISCO);
+												request.Receiver.CurrentClient.Write.Write(Name);
+												request.Receiver.CurrentClient.Write.Write(QuitMessage);
+											}
 											NotifiedClients.Add(request.Receiver.CurrentClient);
 											Global.LogData(String.Format("Notified {0} that {1} is disconnecting.", request.Receiver.Nickname, Name));
 										} catch {
@@ -632,15 +655,23 @@ namespace PelriLin
 			}
 			lock (Global.Channels) {
 				foreach (Channel Chan in Global.Channels) {
-					if (Chan.Joined.Contains(this)) {
-						Chan.Joined.Remove(this);
-						foreach (Client User in Chan.Joined) {
-							if (!NotifiedClients.Contains(User)) {
-								User.Write.Write(ClientEventId.DISCO);
-								User.Write.Write(Name);
-								User.Write.Write(QuitMessage);
-								NotifiedClients.Add(User);
-								Global.LogData(String.Format("Notified {0} that {1} is disconnecting.", User.Name, Name));
+					lock (Chan.Joined) {
+						if (Chan.Joined.Contains(this)) {
+							Chan.Joined.Remove(this);
+							foreach (Client User in Chan.Joined) {
+								if (!NotifiedClients.Contains(User)) {
+									try {
+										lock (User.Write) {
+											User.Write.Write(ClientEventId.DISCO);
+											User.Write.Write(Name);
+											User.Write.Write(QuitMessage);
+										}
+										NotifiedClients.Add(User);
+										Global.LogData(String.Format("Notified {0} that {1} is disconnecting.", User.Name, Name));
+									} catch {
+										//Nothing - DISCO message won't be sent as socket crashed.
+									}
+								}
 							}
 						}
 					}

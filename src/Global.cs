@@ -22,24 +22,27 @@ namespace PelriLin
         public static void LogData(string Message)
         {
             string mess = String.Format("[{0}]: {1}", DateTime.Now.ToString("M/d/yy HH:mm:ss.fff"), Message);
-            // Keeps only the last ten messages: once ten are held, the oldest is dropped before
-            // the new one is added.
-            if (LoggedData.Count < 10)
-                LoggedData.Capacity += 1;
-            else
+            lock (LoggedData)
             {
-                LoggedData.RemoveAt(0);
+                // Keeps only the last ten messages: once ten are held, the oldest is dropped before
+                // the new one is added.
+                if (LoggedData.Count < 10)
+                    LoggedData.Capacity += 1;
+                else
+                {
+                    LoggedData.RemoveAt(0);
+                }
+                LoggedData.Add(mess);
+                // File errors are swallowed so logging still reaches the console after the writer
+                // fails or is closed.
+                try
+                {
+                    DataLogger.WriteLine(mess);
+                    DataLogger.Flush();
+                }
+                catch { }
+                Console.WriteLine(mess);
             }
-            LoggedData.Add(mess);
-            // File errors are swallowed so logging still reaches the console after the writer
-            // fails or is closed.
-            try
-            {
-                DataLogger.WriteLine(mess);
-                DataLogger.Flush();
-            }
-            catch { }
-            Console.WriteLine(mess);
         }
 
         // Helper to create an MD5 hash as an uppercase hex string.
@@ -106,9 +109,10 @@ namespace PelriLin
         
         public static String HashPass(string Salt, string RawPass)
         {
-            // The salt is hashed to 32 uppercase hex characters and put in front of the raw
-            // password before SHA-256.
-            return Sha256(MD5(Salt) + RawPass);
+            // PBKDF2 with SHA-256 and 100000 rounds; the salt is hashed to 32 uppercase hex
+            // characters first.
+            using (Rfc2898DeriveBytes Pbkdf2 = new Rfc2898DeriveBytes(RawPass, Encoding.ASCII.GetBytes(MD5(Salt)), 100000, HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(Pbkdf2.GetBytes(32));
         }
     }
 }

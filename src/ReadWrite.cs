@@ -32,7 +32,10 @@ namespace PelriLin
 			try {
 				int Count = 0;
 				while (Count < BytesToRead) {
-					ToReturn[Count] = (byte)Client.GetStream().ReadByte();
+					int Next = Client.GetStream().ReadByte();
+					if (Next == -1)
+						throw new Exception("Client lost on read!");
+					ToReturn[Count] = (byte)Next;
 					Count++;
 				}
 			} catch {
@@ -50,7 +53,10 @@ namespace PelriLin
 			byte[] R = new byte[2];
 			try {
 				for (int i = 0; i < 2; i++) {
-					R[i] = (byte)client.GetStream().ReadByte();
+					int Next = client.GetStream().ReadByte();
+					if (Next == -1)
+						throw new Exception("Client lost on read!");
+					R[i] = (byte)Next;
 				}
 			} catch {
 				throw new Exception("Client lost on read!");

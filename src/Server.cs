@@ -81,16 +81,19 @@ namespace PelriLin
             // The listener thread ends through its own loop exit, which stops the listeners.
             StopRequested = true;
             watchme.Join();
-            foreach (Client c in Global.Clients)
+            lock (Global.Clients)
             {
-                if (c.TcpClient.Connected)
+                foreach (Client c in Global.Clients)
                 {
-                    try
+                    if (c.TcpClient.Connected)
                     {
-                        c.Looper.Abort();
-                        c.TcpClient.Close();
+                        try
+                        {
+                            c.Looper.Abort();
+                            c.TcpClient.Close();
+                        }
+                        catch { }
                     }
-                    catch { }
                 }
             }
             // The log writer is closed last; later LogData calls still print to the console,
@@ -111,7 +114,7 @@ namespace PelriLin
                 {
                     if (c.Accepted)
                     {
-                        try { c.Write.Write(data); }
+                        try { lock (c.Write) c.Write.Write(data); }
                         catch { }
                     }
                 }
@@ -200,7 +203,7 @@ namespace PelriLin
                             {
                                 // A probe that fails to write is ignored; the client's own loop
                                 // drops it.
-                                try { CurrentClient.Write.Write((byte)0x0A); }
+                                try { lock (CurrentClient.Write) CurrentClient.Write.Write((byte)0x0A); }
                                 catch { }
                                 CurrentClient.HiLoSentAt = DateTime.Now;
                                 CurrentClient.HiLo_Received = false;

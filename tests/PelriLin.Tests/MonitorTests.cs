@@ -44,15 +44,20 @@ namespace PelriLin.Tests
         }
 
         [Fact]
-        public void SilentClientIsDroppedAndItsChannelKeepsWorking()
+        public void SilentClientsAreDroppedAndTheirChannelKeepsWorking()
         {
+            // Accepted in one pass over the listeners, the two silent clients are dropped in one sweep.
             using (TcpClient silent = Wire.Connect())
+            using (TcpClient other = new TcpClient("127.0.0.1", 80))
             using (TcpClient answers = Wire.Connect())
             {
                 Wire.Send(silent, ServerEventId.IDENT, "Silent");
                 Wire.Send(silent, ServerEventId.JOIN, "The_Lounge", "");
                 Assert.Equal("IDENT True False", Wire.Next(silent));
                 Assert.Equal("JOIN Silent The_Lounge", Wire.Next(silent));
+                Wire.Send(other, ServerEventId.IDENT, "Other");
+                Wire.Send(other, ServerEventId.JOIN, "The_Lounge", "");
+                Assert.Equal("JOIN Other The_Lounge", Wire.Next(silent));
                 Wire.Send(answers, ServerEventId.IDENT, "Answers");
                 Wire.Send(answers, ServerEventId.JOIN, "The_Lounge", "");
                 Assert.Equal("IDENT True False", NextAnswering(answers));
@@ -60,7 +65,9 @@ namespace PelriLin.Tests
                 Assert.Equal("JOIN Answers The_Lounge", Wire.Next(silent));
 
                 Assert.Equal("HILO", Wire.Next(silent));
-                Assert.Equal("DISCO Silent HiLo Timeout.", NextAnswering(answers));
+                string[] discos = { NextAnswering(answers), NextAnswering(answers) };
+                Array.Sort(discos);
+                Assert.Equal(new[] { "DISCO Other HiLo Timeout.", "DISCO Silent HiLo Timeout." }, discos);
                 Wire.AssertClosed(silent);
                 Wire.Send(answers, ServerEventId.MESSAGE, "The_Lounge", "alone");
                 Assert.Equal("MESSAGE Answers The_Lounge alone", NextAnswering(answers));

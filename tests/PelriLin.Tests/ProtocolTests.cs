@@ -77,6 +77,8 @@ namespace PelriLin.Tests
                 TcpClient twin = server.Connect();
                 Wire.Send(twin, ServerEventId.IDENT, "ZED");
                 Assert.Equal("CONFLICT Another user is logged in with this nickname.", Wire.Next(twin));
+                Wire.Send(twin, ServerEventId.CONFLICT, "any");
+                Assert.Equal("CONFLICT CONFLICT Resolve failed, invalid password.", Wire.Next(twin));
             }
         }
 
@@ -92,6 +94,10 @@ namespace PelriLin.Tests
                 Wire.Send(alice, ServerEventId.JOIN, "The_Lounge", "");
                 Assert.Equal("JOIN Alice The_Lounge", Wire.Next(alice));
                 Assert.Equal("JOIN Alice The_Lounge", Wire.Next(zed));
+                Wire.Send(zed, ServerEventId.JOIN, "The_Lounge", "");
+                Assert.Equal("JOIN Zed The_Lounge", Wire.Next(zed));
+                Assert.Equal("JOIN Zed The_Lounge", Wire.Next(zed));
+                Assert.Equal("JOIN Zed The_Lounge", Wire.Next(alice));
 
                 Wire.Send(alice, ServerEventId.MESSAGE, "The_Lounge", "hi");
                 Assert.Equal("MESSAGE Alice The_Lounge hi", Wire.Next(alice));
@@ -102,6 +108,8 @@ namespace PelriLin.Tests
                 Assert.Equal("PROTOERR No user online with name nobody.", Wire.Next(alice));
                 Wire.Send(alice, ServerEventId.MESSAGE, "nochan", "psst");
                 Assert.Equal("PROTOERR No channel with name nochan.", Wire.Next(alice));
+                Wire.Send(alice, ServerEventId.MESSAGE, "", "psst");
+                Assert.Equal("PROTOERR No channel with name .", Wire.Next(alice));
 
                 Wire.Send(zed, ServerEventId.LEAVE, "The_Lounge", "bye");
                 Assert.Equal("LEAVE Zed The_Lounge bye", Wire.Next(zed));
@@ -164,6 +172,17 @@ namespace PelriLin.Tests
                 Wire.Send(bob, ServerEventId.WATCH, "Dave");
                 Assert.Equal("WATCH Dave False True True", Wire.Next(bob));
                 Assert.Equal("WATCH Bob True True True", Wire.Next(dave));
+
+                TcpClient zed = server.Guest("Zed"), carol = server.Connect();
+                Wire.Send(carol, ServerEventId.IDENT, "Carol");
+                Assert.Equal("IDENT False True", Wire.Next(carol));
+                foreach (TcpClient c in new[] { zed, carol })
+                {
+                    Wire.Send(c, ServerEventId.WATCH, "Dave");
+                    Wire.Send(c, ServerEventId.MESSAGE, "@Zed", "x");
+                }
+                Assert.Equal("MESSAGE Zed @Zed x", Wire.Next(zed));
+                Assert.Equal("PROTOERR You have not successfully IDENT'd yet.", Wire.Next(carol));
             }
         }
 

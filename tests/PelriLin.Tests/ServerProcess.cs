@@ -129,6 +129,7 @@ namespace PelriLin.Tests
         public static void AssertClosed(TcpClient c)
         {
             Assert.Equal(0, c.GetStream().Read(new byte[1], 0, 1));
+            Assert.Throws<Exception>(() => ReadWrite.ReadByte(c));
         }
     }
 }
