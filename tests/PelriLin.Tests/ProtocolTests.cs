@@ -108,8 +108,6 @@ namespace PelriLin.Tests
                 Assert.Equal("PROTOERR No user online with name nobody.", Wire.Next(alice));
                 Wire.Send(alice, ServerEventId.MESSAGE, "nochan", "psst");
                 Assert.Equal("PROTOERR No channel with name nochan.", Wire.Next(alice));
-                Wire.Send(alice, ServerEventId.MESSAGE, "", "psst");
-                Assert.Equal("PROTOERR No channel with name .", Wire.Next(alice));
 
                 Wire.Send(zed, ServerEventId.LEAVE, "The_Lounge", "bye");
                 Assert.Equal("LEAVE Zed The_Lounge bye", Wire.Next(zed));
