@@ -15,7 +15,7 @@ namespace PelriLin
     {
         static Thread SslListener;
         static Thread Monitor;
-        static Thread watchme;
+        static Thread ListenerThread;
         static bool StopRequested = false;
         DateTime Started = DateTime.Now;
         static List<TcpListener> Listeners = new List<TcpListener>(0);
@@ -65,8 +65,8 @@ namespace PelriLin
                 Global.Channels.Add(new Channel("The_Lounge", Global.Accounts.FirstOrDefault(a => a.Nickname == "Bob")));
 
             
-            watchme = new Thread(Thread_CheckListeners);
-            watchme.Start();
+            ListenerThread = new Thread(Thread_CheckListeners);
+            ListenerThread.Start();
 
             Monitor = new Thread(Thread_MonitorClients);
             Monitor.Start();
@@ -80,7 +80,7 @@ namespace PelriLin
 
             // The listener thread ends through its own loop exit, which stops the listeners.
             StopRequested = true;
-            watchme.Join();
+            ListenerThread.Join();
             lock (Global.Clients)
             {
                 foreach (Client c in Global.Clients)
@@ -103,13 +103,10 @@ namespace PelriLin
 
         public void Send(byte[] data)
         {
-            bool lockTaken = false;
-            List<Client> gL = null;
-            try
+            // Broadcast goes only to accepted clients; a failing write on one client is
+            // ignored so the rest still receive the data.
+            lock (Global.Clients)
             {
-                // Broadcast goes only to accepted clients; a failing write on one client is
-                // ignored so the rest still receive the data.
-                System.Threading.Monitor.Enter(gL = Global.Clients, ref lockTaken);
                 foreach (Client c in Global.Clients)
                 {
                     if (c.Accepted)
@@ -118,10 +115,6 @@ namespace PelriLin
                         catch { }
                     }
                 }
-            }
-            finally
-            {
-                if (lockTaken) System.Threading.Monitor.Exit(gL);
             }
 
         }
@@ -155,16 +148,12 @@ namespace PelriLin
             int i = 0;
             bool Looping;
             Client CurrentClient;
-            bool lockTaken = false;
-            List<Client> gL = null;
             while (!StopRequested)
             {
-                lockTaken = false;
-                try
+                lock (Global.Clients)
                 {
                     // The client list is held locked for the whole sweep, so accepts and
                     // broadcasts wait until it finishes.
-                    System.Threading.Monitor.Enter(gL = Global.Clients, ref lockTaken);
                     i = 0;
                     // Index i only advances when the current client stays; a removal shifts the
                     // next client into slot i, so advancing would skip it.
@@ -203,7 +192,7 @@ namespace PelriLin
                             {
                                 // A probe that fails to write is ignored; the client's own loop
                                 // drops it.
-                                try { lock (CurrentClient.Write) CurrentClient.Write.Write((byte)0x0A); }
+                                try { lock (CurrentClient.Write) CurrentClient.Write.Write(ServerEventId.HILO); }
                                 catch { }
                                 CurrentClient.HiLoSentAt = DateTime.Now;
                                 CurrentClient.HiLo_Received = false;
@@ -211,10 +200,6 @@ namespace PelriLin
                         }
                         if (Looping) i++;
                     }
-                }
-                finally
-                {
-                    if (lockTaken) System.Threading.Monitor.Exit(gL);
                 }
                 Server.UpdateConsole();
                 Thread.Sleep(1000);
@@ -228,14 +213,10 @@ namespace PelriLin
             int i;
             TcpListener CurrentListener;
             TcpClient Client;
-            bool lockTaken = false;
-            List<TcpListener> gL = null;
             while (!StopRequested)
             {
-                lockTaken = false;
-                try
+                lock (Server.Listeners)
                 {
-                    System.Threading.Monitor.Enter(gL = Server.Listeners, ref lockTaken);
                     for (i = 0; i < Server.Listeners.Count; i++)
                     {
                         CurrentListener = Server.Listeners[i];
@@ -264,16 +245,11 @@ namespace PelriLin
                         }
                     }
                 }
-                finally
-                {
-                    if (lockTaken) System.Threading.Monitor.Exit(gL);
-                }
                 Thread.Sleep(1000);
             }
             foreach (TcpListener l in Server.Listeners)
             {
-                TcpListener CurrentTcpListener = l;
-                CurrentTcpListener.Stop();
+                l.Stop();
             }
 
             Global.LogData("Closing the Listeners.");
