@@ -311,8 +311,7 @@ namespace PelriLin
                                             Write.Write(Chan_join);
                                             StringBuilder onChan = new StringBuilder();
                                             lock (Join_Chan.Joined) {
-                                                foreach (Client Joining in Join_Chan.Joined) {
-                                                    Client JoinedUser = Joining;
+                                                foreach (Client JoinedUser in Join_Chan.Joined) {
                                                     lock (JoinedUser.Write) {
                                                         JoinedUser.Write.Write(ServerEventId.JOIN);
                                                         JoinedUser.Write.Write(Name);
@@ -615,7 +614,7 @@ namespace PelriLin
 				if (this.Account != null) {
 					//Construct a list of all people in channels client has joined
 					if (this.Account != null) {
-						foreach (Friend request in this.Account.Friends.Where(request => request.Accepted == true)) {
+						foreach (Friend request in this.Account.Friends.Where(request => request.Accepted)) {
 							if (request.Receiver == Account) {
 								if (request.Sender.CurrentClient != null) {
 									if (request.Sender.CurrentClient.Connected) {

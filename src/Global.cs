@@ -84,7 +84,7 @@ namespace PelriLin
             // "The_Lounge" exists; a null Test throws.
             string _Test = Test.ToLower();
 
-            if (_Test.ToLower() == "server") return true;
+            if (_Test == "server") return true;
 
             foreach (Channel c in Channels)
                 if (c.Name.ToLower() == _Test) return true;

@@ -62,7 +62,7 @@ namespace PelriLin
 				throw new Exception("Client lost on read!");
 			}
 
-			return Int16.Parse(BitConverter.ToInt16(R,0).ToString());
+			return BitConverter.ToInt16(R,0);
 			
 		}
 
